@@ -159,5 +159,14 @@ namespace usblibrary.tests
             Assert.Equal("0000000", id);
             Assert.Equal(1, mUsb.LoginDevice("00000000"));
         }
+
+        [Fact]
+        public void GetDeviceBatterReadsTheBattery()
+        {
+            string batter = "";
+            LogIn();
+            Assert.Equal(1, mUsb.GetDeviceBatter(ref batter));
+            Assert.Equal("000085", batter);
+        }
     }
 }

@@ -249,7 +249,7 @@ namespace usblibrary
                 }
                 if (temp[num + "@Rpl;OK;".Length + 8] == '#')
                 {
-                    cmdStr = temp.Substring(6, 6);
+                    cmdStr = temp.Substring(9, 6);
                     batter = cmdStr;
                     return 1;
                 }
