@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 using usblibrary.stubs;
@@ -158,6 +159,31 @@ namespace usblibrary.tests
             Assert.Equal(1, mUsb.GetDeviceID(ref id));
             Assert.Equal("0000000", id);
             Assert.Equal(1, mUsb.LoginDevice("00000000"));
+        }
+
+        [Fact]
+        public void GettersReturn0OnAShortReply()
+        {
+            string value = "";
+            TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            Environment.SetEnvironmentVariable("USB_DEVICES", Address(device));
+            Assert.Equal(1, mUsb.ConnectDevice());
+            using (Socket host = device.AcceptSocket())
+            {
+                host.Send(Encoding.UTF8.GetBytes("\n@Gdv;OK#"));
+                Assert.Equal(0, mUsb.GetDeviceID(ref value));
+                host.Send(Encoding.UTF8.GetBytes("\n@Rpl;OK#"));
+                Assert.Equal(0, mUsb.GetDeviceBatter(ref value));
+                Assert.Equal("failure", value);
+                host.Send(Encoding.UTF8.GetBytes("\n@Gpl;OK#"));
+                Assert.Equal(0, mUsb.GetPoliceID(ref value));
+                host.Send(Encoding.UTF8.GetBytes("\n@Grt;OK#"));
+                Assert.Equal(0, mUsb.GetSystem(ref value));
+                host.Send(Encoding.UTF8.GetBytes("\n@Atr;OK#"));
+                Assert.Equal(0, mUsb.GetSystemZ11(ref value));
+            }
+            device.Stop();
         }
 
         [Fact]

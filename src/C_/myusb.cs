@@ -220,7 +220,7 @@ namespace usblibrary
                 temp = cmdRead();
                 num = temp.IndexOf("@Gdv;");
                 if (num <= 0) { return 0; }
-                if (temp[num + "@Gdv;OK;".Length + 8] == '#')
+                if (temp.Length > num + "@Gdv;OK;".Length + 8 && temp[num + "@Gdv;OK;".Length + 8] == '#')
                 {
                     cmdStr = temp.Substring(9, 7);
                     device_id = cmdStr;
@@ -247,7 +247,7 @@ namespace usblibrary
                     batter = "failure";
                     return 0;
                 }
-                if (temp[num + "@Rpl;OK;".Length + 8] == '#')
+                if (temp.Length > num + "@Rpl;OK;".Length + 8 && temp[num + "@Rpl;OK;".Length + 8] == '#')
                 {
                     cmdStr = temp.Substring(9, 6);
                     batter = cmdStr;
@@ -272,7 +272,7 @@ namespace usblibrary
                 temp = cmdRead();
                 num = temp.IndexOf("@Gpl;");
                 if (num <= 0) { return 0; }
-                if (temp[num + "@Gpl;OK;".Length + 6] == '#')
+                if (temp.Length > num + "@Gpl;OK;".Length + 6 && temp[num + "@Gpl;OK;".Length + 6] == '#')
                 {
                     cmdStr = temp.Substring(9, 6);
                     police_id = cmdStr;
@@ -295,7 +295,7 @@ namespace usblibrary
                 temp = cmdRead();
                 num = temp.IndexOf("@Grt;");
                 if (num <= 0) { return 0; }
-                if (temp[num + "@Grt;OK;".Length + 8] == '#')
+                if (temp.Length > num + "@Grt;OK;".Length + 8 && temp[num + "@Grt;OK;".Length + 8] == '#')
                 {
                     cmdStr = temp.Substring(9, 6);
                     system = cmdStr;
@@ -316,7 +316,7 @@ namespace usblibrary
                 temp = cmdRead();
                 num = temp.IndexOf("@Atr;");
                 if (num <= 0) { return 0; }
-                if (temp[num + 16] == '#')
+                if (temp.Length > num + 16 && temp[num + 16] == '#')
                 {
                     cmdStr = temp.Substring(9, 8);
                     system = cmdStr;
