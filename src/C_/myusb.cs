@@ -125,10 +125,9 @@ namespace usblibrary
                     if (isConnect)
                     {
                         //	打开端口的reader， 端口号 0X81
-                        byte asc = byte.Parse("1");
-                        mEpReader = mUsbDevice.OpenEndpointReader((ReadEndpointID)((byte)(asc | 0x80)));
+                        mEpReader = mUsbDevice.OpenEndpointReader((ReadEndpointID)0x81);
                         //	打开端口的writer， 端口号 0X01
-                        mEpWriter = mUsbDevice.OpenEndpointWriter((WriteEndpointID)asc);
+                        mEpWriter = mUsbDevice.OpenEndpointWriter((WriteEndpointID)0x01);
                         //	设置接受事件为异步
                         mEpReader.DataReceived += new EventHandler<EndpointDataEventArgs>(OnDataReceived);
                         mEpReader.Flush();
