@@ -474,12 +474,10 @@ namespace usblibrary
         {
             string cmdStr = "";
 
-            DateTime dt = new DateTime();
-            dt = DateTime.Now;
+            DateTime dt = DateTime.Now;
 
             string temp = "";
-            dt.ToString("yyyyMMddHHmmss");
-            temp = dt.ToString("yyyyMMddHHmmss").Replace(" ", "").Replace(":", "").Replace("-", "");
+            temp = dt.ToString("yyyyMMddHHmmss");
             cmdStr = "@Sdt;8;" + temp.Substring(0, 8) + ";#";
             if (cmdWrite(cmdStr))
             {
