@@ -197,9 +197,8 @@ namespace usblibrary
         public int EnterUDiskMode(ref string test)
         {
             string cmdStr = "";
-            string mix = "";
             cmdStr = "@ATH;8;12345678;#";
-            test = mix;
+            test = "";
             if (cmdWrite(cmdStr) && cmdRead().Contains("OK"))
             {
                 return 1;
@@ -370,7 +369,6 @@ namespace usblibrary
                 }
             }
             cmdStr = "@Sdv;8;" + temp + ";#";
-            temp = "";
             if (cmdWrite(cmdStr) && cmdRead().Contains("@Sdv;OK#"))
             {
                 return 1;
@@ -439,7 +437,6 @@ namespace usblibrary
                 }
             }
             cmdStr = "@Srt;8;0000" + temp + "00;#";
-            temp = "";
             if (cmdWrite(cmdStr) && cmdRead().Contains("@Srt;OK#"))
             {
                 return 1;
@@ -462,7 +459,6 @@ namespace usblibrary
                 }
             }
             cmdStr = "@Art;8;0000" + temp + "00;#";
-            temp = "";
             if (cmdWrite(cmdStr) && cmdRead().Contains("@Art;OK#"))
             {
                 return 1;
