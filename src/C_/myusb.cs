@@ -359,11 +359,11 @@ namespace usblibrary
         {
             string cmdStr = "";
             string temp = "";
-            int mix = 0;
+            int i = 0;
             temp = device_id;
-            for (mix = 1; mix < 9; mix++)
+            for (i = 1; i < 9; i++)
             {
-                if (temp.Length < mix)
+                if (temp.Length < i)
                 {
                     temp = temp + "0";
                 }
@@ -427,11 +427,11 @@ namespace usblibrary
         {
             string cmdStr = "";
             string temp = "";
-            int mix = 0;
+            int i = 0;
             temp = cmd_id;
-            for (mix = 1; mix < 9; mix++)
+            for (i = 1; i < 9; i++)
             {
-                if (temp.Length < mix)
+                if (temp.Length < i)
                 {
                     temp = temp + "0";
                 }
@@ -449,11 +449,11 @@ namespace usblibrary
         {
             string cmdStr = "";
             string temp = "";
-            int mix = 0;
+            int i = 0;
             temp = cmd_id;
-            for (mix = 1; mix < 9; mix++)
+            for (i = 1; i < 9; i++)
             {
-                if (temp.Length < mix)
+                if (temp.Length < i)
                 {
                     temp = temp + "0";
                 }
